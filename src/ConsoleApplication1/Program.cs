@@ -19,6 +19,10 @@ namespace FromTSV2SQL
         
         static void Main(string[] args)
         {
+            if (args.Count() > 0)
+                pathAndFileName = args[0];
+            if (args.Count() > 1)
+                DATA_SERVER = args[1];
             List<DBRecord> records = new List<DBRecord>();
             int insertRowNumber = 100000;
             DBRecord oneRecord;
