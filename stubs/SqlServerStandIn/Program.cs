@@ -17,7 +17,6 @@ namespace SqlServerStandIn
         public static int PACKET_SIZE = 4096;
         public static byte[] COLLATION = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
-        public static string tableName;
         public static List<string> columnNames = new List<string>();
         public static List<int> columnLengths = new List<int>();
         public static string dataFileName;
@@ -27,7 +26,7 @@ namespace SqlServerStandIn
             // The table and its NVARCHAR(n) columns, from the CREATE TABLE in the schema file
             string schema = File.ReadAllText(args[1]);
             Match create = Regex.Match(schema, @"CREATE\s+TABLE\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?\s*\((.*)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            tableName = create.Groups[1].Value;
+            string tableName = create.Groups[1].Value;
             foreach (Match column in Regex.Matches(create.Groups[2].Value, @"\[?(\w+)\]?\s+NVARCHAR\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase))
             {
                 columnNames.Add(column.Groups[1].Value);

@@ -67,7 +67,14 @@ namespace FromTSV2SQL.Tests
                     server.Kill(true);
                 }
             }
-            return File.ReadAllLines(Path.Combine(folder, "data", "SNPTable.tsv"));
+            try
+            {
+                return File.ReadAllLines(Path.Combine(folder, "data", "SNPTable.tsv"));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         public static Process Start(string assembly, params string[] args)
