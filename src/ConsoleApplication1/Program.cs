@@ -188,6 +188,7 @@ namespace FromTSV2SQL
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
                     cn.Close();
                 }

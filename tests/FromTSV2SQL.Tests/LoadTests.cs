@@ -20,7 +20,7 @@ namespace FromTSV2SQL.Tests
             string shortLine = "rs1\tA/G\tchr1\t10\t11";
             string lastLine = string.Join("\t", Enumerable.Range(0, 26).Select(i => "b" + i));
 
-            string[] rows = Load(new string[] { fullLine, shortLine, lastLine });
+            string[] rows = Load(new string[] { fullLine, shortLine, lastLine }, true);
 
             Assert.Equal(new string[] { fullLine, shortLine + new string('\t', 21), lastLine }, rows);
         }
@@ -30,16 +30,25 @@ namespace FromTSV2SQL.Tests
         {
             string[] lines = Enumerable.Range(0, 100001).Select(i => "rs" + i + "\tA/G\tchr1\t" + i + "\t" + (i + 1)).ToArray();
 
-            string[] rows = Load(lines);
+            string[] rows = Load(lines, true);
 
             Assert.Equal(100001, rows.Length);
             Assert.Equal(lines[0] + new string('\t', 21), rows[0]);
             Assert.Equal(lines[100000] + new string('\t', 21), rows[100000]);
         }
 
-        // Writes the lines to a TSV file, starts the stand-in on a free port, runs the program on the file
-        // and returns the lines of the stand-in's SNPTable.tsv
-        public static string[] Load(string[] lines)
+        [Fact]
+        public void FailsWhenABatchIsNotCopied()
+        {
+            // 300 characters do not fit the column's NVARCHAR(255), so SqlBulkCopy refuses the batch
+            string[] rows = Load(new string[] { "rs1\t" + new string('A', 300) }, false);
+
+            Assert.Empty(rows);
+        }
+
+        // Writes the lines to a TSV file, starts the stand-in on a free port, runs the program on the file,
+        // checks whether it succeeded and returns the lines of the stand-in's SNPTable.tsv, if any
+        public static string[] Load(string[] lines, bool succeeds)
         {
             string folder = Directory.CreateTempSubdirectory("FromTSV2SQL").FullName;
             string tsvFile = Path.Combine(folder, "input.tsv");
@@ -60,6 +69,7 @@ namespace FromTSV2SQL.Tests
                         if (!exited)
                             program.Kill(true);
                         Assert.True(exited);
+                        Assert.Equal(succeeds, program.ExitCode == 0);
                     }
                 }
                 finally
@@ -69,7 +79,8 @@ namespace FromTSV2SQL.Tests
             }
             try
             {
-                return File.ReadAllLines(Path.Combine(folder, "data", "SNPTable.tsv"));
+                string table = Path.Combine(folder, "data", "SNPTable.tsv");
+                return File.Exists(table) ? File.ReadAllLines(table) : new string[0];
             }
             finally
             {
