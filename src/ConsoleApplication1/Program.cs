@@ -85,9 +85,9 @@ namespace FromTSV2SQL
                 if (oneRowValues.Count() > 23)
                     oneRecord.EndB = oneRowValues[23];
                 if (oneRowValues.Count() > 24)
-                    oneRecord.ThousandGenomesProjectMinorAllele1 = oneRowValues[24];
+                    oneRecord.ThousandGenomesProjectMinorAllele = oneRowValues[24];
                 if (oneRowValues.Count() > 25)
-                    oneRecord.ThousandGenomesProjectMAF1 = oneRowValues[25];
+                    oneRecord.ThousandGenomesProjectMAF = oneRowValues[25];
 
                 records.Add(oneRecord);
                 counter++;
@@ -162,8 +162,8 @@ namespace FromTSV2SQL
                 dr["chromosomeB"] = onerecord.ChromosomeB.ToString();
                 dr["beginB"] = onerecord.BeginB.ToString();
                 dr["endB"] = onerecord.EndB.ToString();
-                dr["SThousandGenomesProjectMinorAllelenpId"] = onerecord.ThousandGenomesProjectMinorAllele1.ToString();
-                dr["ThousandGenomesProjectMAF"] = onerecord.ThousandGenomesProjectMAF1.ToString();
+                dr["SThousandGenomesProjectMinorAllelenpId"] = onerecord.ThousandGenomesProjectMinorAllele.ToString();
+                dr["ThousandGenomesProjectMAF"] = onerecord.ThousandGenomesProjectMAF.ToString();
 
                 listRows.Rows.Add(dr);
             }  
@@ -222,8 +222,8 @@ namespace FromTSV2SQL
         private string chromosomeB = "";
         private string beginB = "";
         private string endB = "";
-        private string ThousandGenomesProjectMinorAllele = "";
-        private string ThousandGenomesProjectMAF = "";
+        private string thousandGenomesProjectMinorAllele = "";
+        private string thousandGenomesProjectMAF = "";
         public string DbSnpId
         {
             get { return dbSnpId; }
@@ -344,15 +344,15 @@ namespace FromTSV2SQL
             get { return endB; }
             set { endB = value; }
         }
-        public string ThousandGenomesProjectMinorAllele1
+        public string ThousandGenomesProjectMinorAllele
         {
-            get { return ThousandGenomesProjectMinorAllele; }
-            set { ThousandGenomesProjectMinorAllele = value; }
+            get { return thousandGenomesProjectMinorAllele; }
+            set { thousandGenomesProjectMinorAllele = value; }
         }
-        public string ThousandGenomesProjectMAF1
+        public string ThousandGenomesProjectMAF
         {
-            get { return ThousandGenomesProjectMAF; }
-            set { ThousandGenomesProjectMAF = value; }
+            get { return thousandGenomesProjectMAF; }
+            set { thousandGenomesProjectMAF = value; }
         }
 
     }
