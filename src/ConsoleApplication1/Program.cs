@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Data;
 
 namespace FromTSV2SQL
@@ -178,9 +177,7 @@ namespace FromTSV2SQL
 
                 using (SqlBulkCopy bc = new SqlBulkCopy(cn))
                 {
-                    StringBuilder tableName = new StringBuilder();
-                    tableName.Append("SNPTable");
-                    bc.DestinationTableName = "dbo." + tableName.ToString();
+                    bc.DestinationTableName = "dbo.SNPTable";
                     bc.BulkCopyTimeout = 30;
                     try
                     {
